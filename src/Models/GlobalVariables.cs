@@ -98,8 +98,9 @@ namespace IXVANIA.Models
 
         private static HttpClient httpClient;
         /// <summary>
-        /// Creates one client lazily and reuses it. BaseAddress and the auth headers are set again
-        /// on every call, so a change of user or system takes effect here.
+        /// Creates one client lazily and reuses it. The auth headers are set again on every call, so
+        /// a change of user takes effect here; a change of system drops the client, and the next
+        /// call builds one with the new BaseAddress.
         /// </summary>
         public static HttpClient GetHttpClient()
         {
@@ -108,9 +109,8 @@ namespace IXVANIA.Models
                 httpClient = new HttpClient();
                 httpClient.Timeout = Timeout.InfiniteTimeSpan;
                 httpClient.DefaultRequestHeaders.AcceptEncoding.Add(new StringWithQualityHeaderValue("gzip"));
+                httpClient.BaseAddress = new Uri(GetServiceAddress());
             }
-
-            httpClient.BaseAddress = new Uri(GetServiceAddress());
 
             if (LoggedInUser != null)
             {

@@ -53,7 +53,6 @@ namespace IXVANIA.Services
             try
             {
                 var httpClient = GlobalVariables.GetHttpClient();
-                httpClient.Timeout = Timeout.InfiniteTimeSpan;
                 using(var message = await httpClient.GetAsync(url,HttpCompletionOption.ResponseContentRead))
                 using(Stream stream = await message.Content.ReadAsStreamAsync())
                 using(StreamReader reader = new StreamReader(stream))

@@ -244,6 +244,7 @@ namespace IXVANIA.ViewModels
             }
 
             refreshRunning = false;
+            IsRefreshing = false;
         }
 
         public async void refreshHidden()
