@@ -31,17 +31,25 @@ namespace Tests
         bool _onLoginPage;
 
         public string Home { get; } = Directory.CreateTempSubdirectory("ixvania-home").FullName;
+        public string ProductionHost => _env["IXVANIA_SERVICE_HOST"];
         public Process Production => _servers[0];
 
         /// <summary>Starts the production and test system services, then the phone with the given environment.</summary>
-        public PhoneSession(params string[] env)
+        public PhoneSession(params string[] env) : this(true, env)
+        {
+        }
+
+        /// <summary>The services alone, for tests that run the app's code in this process.</summary>
+        public static PhoneSession ServicesOnly() => new PhoneSession(false);
+
+        PhoneSession(bool phone, params string[] env)
         {
             _env = env.Select(e => e.Split('=', 2)).ToDictionary(e => e[0], e => e[1]);
             _env.TryAdd("IXVANIA_POSITION", "52.52,13.405");
             _env["IXVANIA_HOME"] = Home;
             _env["IXVANIA_SERVICE_HOST"] = StartServer("production");
             _env["IXVANIA_TEST_SERVICE_HOST"] = StartServer("testsystem");
-            Start();
+            if (phone) Start();
         }
 
         static string FindRoot(string dir) => Directory.Exists(Path.Combine(dir, "stubs", "Phone")) ? dir : FindRoot(Path.GetDirectoryName(dir.TrimEnd('/')));
@@ -156,13 +164,18 @@ namespace Tests
         }
 
         /// <summary>From the login page (reached through the tutorial if need be) to the job list.</summary>
-        public string Login(string user = "fahrer1", string password = "geheim1")
+        public void SignIn(string user, string password)
         {
             if (!_onLoginPage) ToLogin();
             Type("entry Benutzername", user);
             Type("entry Passwort", password);
             Expect("button [Anmelden]\n");
             Tap("[Anmelden]");
+        }
+
+        public string Login(string user = "fahrer1", string password = "geheim1")
+        {
+            SignIn(user, password);
             return Rows();
         }
 
@@ -176,7 +189,7 @@ namespace Tests
         public void Dispose()
         {
             foreach (var process in _servers.Append(_phone))
-                if (!process.HasExited) process.Kill();
+                if (process != null && !process.HasExited) process.Kill();
             Directory.Delete(Home, true);
         }
     }

@@ -29,7 +29,7 @@ namespace Phone
                 string line;
                 while ((line = Console.ReadLine()) != null)
                 {
-                    var input = line.Trim();
+                    var input = line;
                     Platform.Loop.Post(_ => screen.Handle(input), null);
                 }
                 Platform.Loop.Post(_ => Environment.Exit(0), null);
@@ -164,27 +164,28 @@ namespace Phone
 
         public void Handle(string line)
         {
-            if (line.Length == 0) return;
+            var answer = line.Trim();
+            if (answer.Length == 0) return;
             lock (_alerts)
             {
                 if (_alerts.Count > 0)
                 {
                     var alert = _alerts[0];
-                    if (line != alert.Accept && line != alert.Cancel)
+                    if (answer != alert.Accept && answer != alert.Cancel)
                     {
                         Console.WriteLine("?? Bitte zuerst die Meldung beantworten: " + string.Join(" / ", new[] { alert.Accept, alert.Cancel }.Where(b => b != null)));
                         return;
                     }
                     _alerts.RemoveAt(0);
-                    alert.SetResult(line == alert.Accept);
+                    alert.SetResult(answer == alert.Accept);
                     return;
                 }
             }
-            var words = line.Split(' ', 3);
+            var words = line.TrimStart().Split(' ', 3);
             object item = words.Length > 1 && int.TryParse(words[1], out var n) && n >= 1 && n <= _items.Count ? _items[n - 1] : null;
             switch (words[0])
             {
-                case "quit": Environment.Exit(0); return;
+                case "quit" when words.Length == 1: Environment.Exit(0); return;
                 case "menu":
                     if (App.MainPage is MasterDetailPage master) master.IsPresented = !master.IsPresented;
                     return;
@@ -212,7 +213,7 @@ namespace Phone
                     break;
                 case "switch" when item is Switch toggle: toggle.IsToggled = !toggle.IsToggled; return;
             }
-            Console.WriteLine("?? " + line);
+            Console.WriteLine("?? " + answer);
         }
     }
 }
