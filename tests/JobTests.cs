@@ -76,8 +76,7 @@ namespace Tests
             var rows = phone.Rows();
             Assert.Contains("0: VW Golf Kombi", rows);
             Assert.DoesNotContain("1: ", rows);
-            phone.Pick("list", 0);
-            Assert.Contains("Invalidenstraße 10", phone.Page("Auf.Nr.: A100"));
+            Assert.Contains("Invalidenstraße 10", phone.OpenJob("A100"));
         }
 
         [Fact]
@@ -85,8 +84,7 @@ namespace Tests
         {
             using var phone = new PhoneSession();
             phone.Login();
-            phone.Pick("list", 3);
-            phone.Page("Auf.Nr.: A100");
+            phone.OpenJob("A100");
             phone.Send("back");
             phone.Rows();
             phone.Send("menu");
@@ -106,8 +104,7 @@ namespace Tests
         {
             using var phone = new PhoneSession();
             phone.Login();
-            phone.Pick("list", 5);
-            var detail = phone.Page("Auf.Nr.: A107");
+            var detail = phone.OpenJob("A107");
             Assert.Contains("0: image: 69 Bytes", detail);
             Assert.Contains("map: pin Seat Leon at 52.3759,9.732 (Hannover 30159 Georgstraße 20 DE)", detail);
             phone.Tap("[Navigation starten]");
@@ -121,8 +118,7 @@ namespace Tests
         {
             using var phone = new PhoneSession();
             phone.Login();
-            phone.Pick("list", 3);
-            phone.Page("Auf.Nr.: A100");
+            phone.OpenJob("A100");
             phone.Tap("[Reklamation]");
             phone.Answer("Reklamation starten", "Anrufen");
             phone.Expect("opened: tel:+490000000000");
@@ -136,8 +132,7 @@ namespace Tests
             File.WriteAllBytes(Path.Combine(camera, "1.jpg"), new byte[1234]);
             using var phone = new PhoneSession("IXVANIA_CAMERA=" + camera);
             phone.Login();
-            phone.Pick("list", 0);
-            phone.Page("Auf.Nr.: A102");
+            phone.OpenJob("A102");
             phone.Tap("[Dokumentation]");
             phone.Expect("button [Senden] (inaktiv)");
             phone.Tap("[Foto]");
@@ -157,8 +152,7 @@ namespace Tests
             File.WriteAllBytes(signature, new byte[] { 1, 2, 3 });
             using var phone = new PhoneSession();
             phone.Login();
-            phone.Pick("list", 3);
-            phone.Page("Auf.Nr.: A100");
+            phone.OpenJob("A100");
             phone.Tap("[Abholung bestätigen]");
             phone.Page("Unterschrift");
             phone.Tap("[Abholung bestätigen]");

@@ -179,6 +179,18 @@ namespace Tests
             return Rows();
         }
 
+        /// <summary>Taps the job's row in the last list shown and answers the job's detail page.</summary>
+        public string OpenJob(string orderNr)
+        {
+            lock (_output)
+            {
+                var all = _output.ToString();
+                var row = all.Substring(all.LastIndexOf("== Aufträge ==", StringComparison.Ordinal)).Split('\n').First(l => l.Contains("Auf.Nr.: " + orderNr + " "));
+                Pick("list", int.Parse(Regex.Match(row, @"(\d+): ").Groups[1].Value));
+            }
+            return Page("Auf.Nr.: " + orderNr);
+        }
+
         /// <summary>Waits for the job list's rows and answers them.</summary>
         public string Rows()
         {
@@ -191,6 +203,7 @@ namespace Tests
             foreach (var process in _servers.Append(_phone))
                 if (process != null && !process.HasExited) process.Kill();
             Directory.Delete(Home, true);
+            if (_env.TryGetValue("IXVANIA_CAMERA", out var camera)) Directory.Delete(camera, true);
         }
     }
 }

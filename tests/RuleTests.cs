@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using IXVANIA.Models;
 using IXVANIA.Services;
 using IXVANIA.ViewModels;
@@ -58,7 +59,7 @@ namespace Tests
         }
 
         [Fact]
-        public void GetVehicles_SortsByStatusThenDistance()
+        public async Task GetVehicles_SortsByStatusThenDistance()
         {
             using var services = PhoneSession.ServicesOnly();
             Environment.SetEnvironmentVariable("IXVANIA_SERVICE_HOST", services.ProductionHost);
@@ -67,7 +68,7 @@ namespace Tests
             GlobalVariables.UseProductionSystem();
             GlobalVariables.LoggedInUser = new User { Username = "fahrer1", Password = "geheim1", ID = "1001" };
 
-            var vehicles = new VehicleService().GetVehicles().Result;
+            var vehicles = await new VehicleService().GetVehicles();
 
             Assert.Equal(new[] { "A102", "A101", "A103", "A100", "A106", "A107", "A104", "A105" }, vehicles.Select(v => v.OrderNr));
             Assert.Equal(new[] { -2, -1, -1 }, vehicles.Take(3).Select(v => v.Distance));
@@ -143,8 +144,7 @@ namespace Tests
             File.WriteAllBytes(Path.Combine(camera, "4.jpg"), new byte[400]);
             using var phone = new PhoneSession("IXVANIA_CAMERA=" + camera);
             phone.Login();
-            phone.Pick("list", 0);
-            phone.Page("Auf.Nr.: A102");
+            phone.OpenJob("A102");
             phone.Tap("[Dokumentation]");
             phone.Expect("button [Senden] (inaktiv)");
             phone.Tap("[Video]");
@@ -172,7 +172,7 @@ namespace Tests
         public void JobDetail_StatusFlags()
         {
             using var phone = new PhoneSession();
-            var rows = phone.Login();
+            phone.Login();
             foreach (var (order, shown, hidden) in new[]
             {
                 ("A102", new[] { "Kamera: Dokumentation freigeschaltet", "[Dokumentation]" }, new[] { "[Reklamation]", "Gelb" }),
@@ -182,15 +182,13 @@ namespace Tests
                 ("A105", new string[0], new[] { "[Abholung bestätigen]" }),
             })
             {
-                phone.Pick("list", rows.Split('\n').Where(l => l.Contains(": ") && l.StartsWith("    ")).ToList().FindIndex(l => l.Contains(order)));
-                var detail = phone.Page("Auf.Nr.: " + order);
+                var detail = phone.OpenJob(order);
                 Assert.All(shown, text => Assert.Contains(text, detail));
                 Assert.All(hidden, text => Assert.DoesNotContain(text, detail));
                 phone.Send("back");
                 phone.Rows();
             }
-            phone.Pick("list", 2);
-            phone.Page("Auf.Nr.: A103");
+            phone.OpenJob("A103");
             phone.Tap("[Reklamation]");
             phone.Answer("Reklamation abschließen", "Abbrechen");
         }
