@@ -150,10 +150,10 @@ app.Run();
 
 class User
 {
-    public string Username;
-    public string Password;
-    public string FirstName;
-    public string LastName;
-    public string ID;
-    public bool Blocked;
+    public string Username { get; set; }
+    public string Password { get; set; }
+    public string FirstName { get; set; }
+    public string LastName { get; set; }
+    public string ID { get; set; }
+    public bool Blocked { get; set; }
 }
