@@ -178,14 +178,13 @@ namespace Prism.Navigation
             if (absolute || _page == null)
             {
                 var root = CreatePage(segments[0]);
-                Page inner = null;
                 if (segments.Length > 1)
                 {
-                    inner = CreatePage(segments[1]);
+                    var inner = CreatePage(segments[1]);
                     if (root is NavigationPage navigation) await navigation.PushAsync(inner, false);
                     else await ((NavigationPage)((MasterDetailPage)root).Detail).PushAsync(inner, false);
                 }
-                Raise(root, inner, NavigationMode.New, true);
+                Raise(root, true);
                 _resetting = true;
                 try
                 {
@@ -197,25 +196,25 @@ namespace Prism.Navigation
                 }
                 App.MainPage = root;
                 NavigatedFrom(left);
-                Raise(root, inner, NavigationMode.New, false);
+                Raise(root, false);
             }
             else if (master != null && segments[0] == master.GetType().Name)
             {
                 var page = CreatePage(segments[1]);
-                Raise(page, null, NavigationMode.New, true);
+                Raise(page, true);
                 await ((NavigationPage)master.Detail).PushAsync(page, animated);
                 NavigatedFrom(left);
-                Raise(page, null, NavigationMode.New, false);
+                Raise(page, false);
             }
             else
             {
                 var page = CreatePage(segments[0]);
-                Raise(page, null, NavigationMode.New, true);
+                Raise(page, true);
                 var navigation = Ancestor<NavigationPage>(_page);
                 if (navigation != null && useModalNavigation != true) await navigation.PushAsync(page, animated);
                 else await App.MainPage.Navigation.PushModalAsync(page, animated);
                 NavigatedFrom(left);
-                Raise(page, null, NavigationMode.New, false);
+                Raise(page, false);
             }
         }
 
@@ -271,10 +270,10 @@ namespace Prism.Navigation
         }
 
         /// <summary>Calls OnNavigatingTo (before) or OnNavigatedTo (after) on the page and the pages it shows inside.</summary>
-        static void Raise(Page page, Page inner, NavigationMode mode, bool before)
+        static void Raise(Page page, bool before)
         {
-            var parameters = Parameters(mode);
-            foreach (var shown in Chain(page).Concat(inner == null ? new Page[0] : new[] { inner }).Distinct())
+            var parameters = Parameters(NavigationMode.New);
+            foreach (var shown in Chain(page))
             {
                 if (before) (shown.BindingContext as INavigatingAware)?.OnNavigatingTo(parameters);
                 else (shown.BindingContext as INavigatedAware)?.OnNavigatedTo(parameters);
