@@ -44,13 +44,15 @@ namespace Tests
         }
 
         [Fact]
-        public void TestSystem_TenTapsOnLogo_SwitchesService()
+        public void TestSystem_TenTapsOnLogoSwitchAndBack_ReviewAccountSwitchesToo()
         {
             using var phone = new PhoneSession();
             phone.ToLogin();
             for (int i = 0; i < 10; i++)
                 phone.Tap("label: IXVANIA (tap)");
             phone.Answer("Achtung: TestModus wurde aktiviert", "Verstanden");
+            phone.Tap("label: IXVANIA (tap)");
+            phone.Answer("Achtung: TestModus wurde deaktiviert", "Verstanden");
             Assert.Contains("Testfahrzeug", phone.Login("appreview@testaccount.example", "review"));
         }
 
