@@ -150,9 +150,9 @@ namespace Tests
         [Fact]
         public void Signature_ConfirmsPickup()
         {
-            var signature = Path.GetTempFileName();
-            File.WriteAllBytes(signature, new byte[] { 1, 2, 3 });
             using var phone = new PhoneSession();
+            var signature = Path.Combine(phone.Home, "signature.png");
+            File.WriteAllBytes(signature, new byte[] { 1, 2, 3 });
             phone.Login();
             phone.OpenJob("A100");
             phone.Tap("[Abholung bestätigen]");

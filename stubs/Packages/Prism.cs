@@ -198,19 +198,13 @@ namespace Prism.Navigation
                 NavigatedFrom(left);
                 Raise(root, false);
             }
-            else if (master != null && segments[0] == master.GetType().Name)
-            {
-                var page = CreatePage(segments[1]);
-                Raise(page, true);
-                await ((NavigationPage)master.Detail).PushAsync(page, animated);
-                NavigatedFrom(left);
-                Raise(page, false);
-            }
             else
             {
-                var page = CreatePage(segments[0]);
+                // MainMasterDetailPage/X from inside that page keeps it and pushes X onto its detail.
+                var keepsMaster = master != null && segments[0] == master.GetType().Name;
+                var page = CreatePage(segments[keepsMaster ? 1 : 0]);
+                var navigation = keepsMaster ? (NavigationPage)master.Detail : Ancestor<NavigationPage>(_page);
                 Raise(page, true);
-                var navigation = Ancestor<NavigationPage>(_page);
                 if (navigation != null && useModalNavigation != true) await navigation.PushAsync(page, animated);
                 else await App.MainPage.Navigation.PushModalAsync(page, animated);
                 NavigatedFrom(left);
@@ -259,9 +253,7 @@ namespace Prism.Navigation
         static void OnBack(Page left)
         {
             NavigatedFrom(Inner(left));
-            var parameters = Parameters(NavigationMode.Back);
-            foreach (var page in Chain(ShownPage()))
-                (page.BindingContext as INavigatedAware)?.OnNavigatedTo(parameters);
+            (ShownPage().BindingContext as INavigatedAware)?.OnNavigatedTo(Parameters(NavigationMode.Back));
         }
 
         static void NavigatedFrom(Page page)
