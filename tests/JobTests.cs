@@ -65,8 +65,10 @@ namespace Tests
             phone.Page("QR-Code");
             phone.Tap("[Scanner starten]");
             phone.Page("QR-Code scannen");
-            phone.Type("scanner: scannt", "A101#5101#7101");
-            Assert.Contains("Audi A4 Avant", phone.Page("Auf.Nr.: A101"));
+            phone.Type("scanner: scannt", "A102##5102#7102");
+            Assert.Contains("BMW 320d Touring", phone.Page("Auf.Nr.: A102"));
+            phone.Tap("[Dokumentation]");
+            phone.Expect("button [Foto]");
         }
 
         [Fact]

@@ -135,6 +135,7 @@ namespace IXVANIA.ViewModels
                     if (vehicle != null)
                     {
                         GlobalVariables.SelectedVehicle = vehicle;
+                        GlobalVariables.Reklamation = new Reklamation();
 
                         _dialogs.HideLoading();
                         // The absolute path resets the navigation stack, so the user cannot go
