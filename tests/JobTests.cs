@@ -66,7 +66,9 @@ namespace Tests
             phone.Tap("[Scanner starten]");
             phone.Page("QR-Code scannen");
             phone.Type("scanner: scannt", "A102##5102#7102");
-            Assert.Contains("BMW 320d Touring", phone.Page("Auf.Nr.: A102"));
+            var detail = phone.Page("Auf.Nr.: A102");
+            Assert.Contains("BMW 320d Touring", detail);
+            Assert.Contains("map: pin BMW 320d at 48.1351,11.582 (München 80331 Marienplatz 1 DE)", detail);
             phone.Tap("[Dokumentation]");
             phone.Expect("button [Foto]");
         }

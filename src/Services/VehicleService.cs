@@ -83,32 +83,36 @@ namespace IXVANIA.Services
                         }
 
                         var positionDevice = new Position();
+                        bool located = false;
 
                         try
                         {
                             string data = vehicle.City + " " + vehicle.Postalcode + " " + vehicle.Street + " " + vehicle.Country;
                             // ß and umlauts are replaced by two-letter spellings before the
-                            // address is URL-encoded for the geocoder.
-                            var positions = await geoCoder.GetPositionsForAddressAsync(WebUtility.UrlEncode(data.Replace("ß", "ss").Replace("ä", "ae").Replace("ö", "oe").Replace("ü", "ue")));
-                            // Only the first result is used. With no result, positionDevice keeps
-                            // the default Position, and that value is stored and measured.
+                            // address goes to the geocoder.
+                            var positions = await geoCoder.GetPositionsForAddressAsync(data.Replace("ß", "ss").Replace("ä", "ae").Replace("ö", "oe").Replace("ü", "ue"));
+                            // Only the first result is used. With no result, the job keeps its
+                            // coordinates and counts as not located.
                             foreach(var position in positions)
                             {
                                 positionDevice = position;
+                                located = true;
                                 break;
                             }
-                            vehicle.Longitude = positionDevice.Longitude;
-                            vehicle.Latitude = positionDevice.Latitude;
+                            if (located)
+                            {
+                                vehicle.Longitude = positionDevice.Longitude;
+                                vehicle.Latitude = positionDevice.Latitude;
+                            }
                         }
                         catch(Exception ex)
                         {
                             //Service nicht erreichbar
-                            currentLocation = null;
                         }
                         
-                        // A geocoding failure also clears currentLocation, so this job and every
-                        // later one in the loop get -1, tying with status 10 and 50 jobs.
-                        if (currentLocation == null)
+                        // Without a device position, or when this job's address was not located,
+                        // the job gets -1, tying with status 10 and 50 jobs.
+                        if (currentLocation == null || !located)
                         {
                             vehicle.Distance = -1;
                         }

@@ -27,7 +27,8 @@ namespace IXVANIA.Views
         }
 
         /// <summary>
-        /// Runs from the constructor as async void, so the pin may appear after the page is shown.
+        /// Runs from the constructor as async void, so the pin may appear after the page is shown;
+        /// a geocoder failure is caught here and leaves the pin at 0,0.
         /// </summary>
         private async void initMap()
         {
@@ -37,19 +38,26 @@ namespace IXVANIA.Views
             // Coordinates of exactly 0,0 count as "none stored", so the address is geocoded
             // instead.
             if (GlobalVariables.SelectedVehicle.Latitude == 0 && GlobalVariables.SelectedVehicle.Longitude == 0) {
-                // Umlauts and ß are spelled out in ASCII and the address is URL-encoded before
-                // lookup; only the first result is used.
-                foreach (var position in await geoCoder.GetPositionsForAddressAsync(WebUtility.UrlEncode(str.Replace("ß", "ss").Replace("ä", "ae").Replace("ö", "oe").Replace("ü", "ue"))))
+                // Umlauts and ß are spelled out in ASCII before lookup; only the first result is
+                // used.
+                try
                 {
-                    dLongitude = position.Longitude;
-                    dLatitude = position.Latitude;
-                    break;
+                    foreach (var position in await geoCoder.GetPositionsForAddressAsync(str.Replace("ß", "ss").Replace("ä", "ae").Replace("ö", "oe").Replace("ü", "ue")))
+                    {
+                        dLongitude = position.Longitude;
+                        dLatitude = position.Latitude;
+                        break;
+                    }
+                }
+                catch (Exception)
+                {
+                    //Service nicht erreichbar
                 }
             } else {
                 dLongitude = GlobalVariables.SelectedVehicle.Longitude;
                 dLatitude = GlobalVariables.SelectedVehicle.Latitude;
             }
-            // If geocoding returns no results, the pin and map fall back to 0,0.
+            // If geocoding fails or returns no results, the pin and map fall back to 0,0.
             this.NavigationMap.Pins.Add(
                     new Pin
                     {

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Xamarin.Forms;
@@ -73,7 +72,7 @@ namespace Xamarin.Forms.Maps
 
         public Task<IEnumerable<Position>> GetPositionsForAddressAsync(string address)
         {
-            var words = WebUtility.UrlDecode(address).Split(' ');
+            var words = address.Split(' ');
             return Task.FromResult(words.Where(Table.ContainsKey).Select(w => Table[w]).Take(1));
         }
     }
