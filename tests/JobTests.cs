@@ -31,6 +31,11 @@ namespace Tests
             phone.Login();
             phone.Start();
             Assert.Contains("Golf Kombi", phone.Rows());
+            var stored = Path.Combine(phone.Home, "properties.json");
+            File.WriteAllText(stored, File.ReadAllText(stored).Replace("\"stayloggedin\":\"true\"", "\"stayloggedin\":\"false\""));
+            phone.Start();
+            phone.Rows();
+            Assert.Contains("\"username\":\"\",\"password\":\"\"", File.ReadAllText(stored));
         }
 
         [Fact]
@@ -51,7 +56,8 @@ namespace Tests
             for (int i = 0; i < 10; i++)
                 phone.Tap("label: IXVANIA (tap)");
             phone.Answer("Achtung: TestModus wurde aktiviert", "Verstanden");
-            phone.Tap("label: IXVANIA (tap)");
+            for (int i = 0; i < 10; i++)
+                phone.Tap("label: IXVANIA (tap)");
             phone.Answer("Achtung: TestModus wurde deaktiviert", "Verstanden");
             Assert.Contains("Testfahrzeug", phone.Login("appreview@testaccount.example", "review"));
         }

@@ -110,6 +110,11 @@ namespace Tests
                 phone.Answer("Neue Version verfügbar: Eine neue App-Version steht für Sie bereit. Um die App", "Jetzt aktualisieren");
                 Assert.DoesNotContain("Einloggen", phone.Expect("opened: market://details?id=IXVANIA"));
             }
+            using (var phone = new PhoneSession("IXVANIA_STORE_VERSION=1.1"))
+            {
+                phone.SignIn("fahrer1", "geheim1");
+                phone.Answer("Neue Version verfügbar: Eine neue App-Version steht für Sie bereit. Um die App", "Jetzt aktualisieren");
+            }
             using (var phone = new PhoneSession("IXVANIA_STORE_VERSION=beta"))
                 Assert.Contains("Golf Kombi", phone.Login());
         }

@@ -134,6 +134,7 @@ namespace IXVANIA.ViewModels
                 if (await _dialogService.DisplayAlertAsync("Neue Version verfügbar", "Eine neue App-Version steht für Sie bereit. Wollen Sie jetzt aktualisieren?", "Aktualisieren", "Vielleicht später"))
                 {
                     await Plugin.LatestVersion.CrossLatestVersion.Current.OpenAppInStore();
+                    qrcodetapped = false;
                     return;
                 }
                 else
@@ -145,6 +146,7 @@ namespace IXVANIA.ViewModels
             {
                 await _dialogService.DisplayAlertAsync("Neue Version verfügbar", "Eine neue App-Version steht für Sie bereit. Um die App weiterhin nutzen zu können führen Sie jetzt die Aktualisierung durch", "Jetzt aktualisieren");
                 await Plugin.LatestVersion.CrossLatestVersion.Current.OpenAppInStore();
+                qrcodetapped = false;
             }
             else
             {
@@ -277,6 +279,11 @@ namespace IXVANIA.ViewModels
                                             Application.Current.Properties["username"] = Username;
                                             Application.Current.Properties["password"] = Password;
                                         }
+                                        else
+                                        {
+                                            Application.Current.Properties["username"] = "";
+                                            Application.Current.Properties["password"] = "";
+                                        }
                                         Application.Current.Properties["tutorialSkip"] = "YES";
 
 
@@ -351,7 +358,7 @@ namespace IXVANIA.ViewModels
                 Task.Run(async () => 
                 {
                     await Task.Delay(1000);
-                    await RunOnMainThreadAsync(showTestVersionNotice);
+                    await Xamarin.Forms.Device.InvokeOnMainThreadAsync(showTestVersionNotice);
                     Xamarin.Forms.Device.BeginInvokeOnMainThread(autoLogin);
                 });
             }
@@ -378,6 +385,7 @@ namespace IXVANIA.ViewModels
             testmodecounter = testmodecounter + 1;
             if (testmodecounter >= 10)
             {
+                testmodecounter = 0;
                 if (GlobalVariables.USETEST)
                 {
                     GlobalVariables.UseProductionSystem();
@@ -484,7 +492,7 @@ namespace IXVANIA.ViewModels
 
         }
 
-        private async void showTestVersionNotice()
+        private async Task showTestVersionNotice()
         {
             if (GlobalVariables.TESTVERSION)
             {
