@@ -1,5 +1,9 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
 using Xunit;
 
 namespace Tests
@@ -121,6 +125,13 @@ namespace Tests
             Assert.Contains("map: pin Seat Leon at 52.3759,9.732 (Hannover 30159 Georgstraße 20 DE)", detail);
             phone.Tap("[Navigation starten]");
             phone.Expect("opened: geo:0,0?q=Hannover%2B30159%2BGeorgstra%C3%9Fe%2B20%2BDE");
+            using (var client = new HttpClient())
+            {
+                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("fahrer1:geheim1:1001")));
+                client.PostAsync(phone.ProductionHost + "/TAX7Services/api/Signature/A107", new ByteArrayContent(new byte[] { 1 })).Result.EnsureSuccessStatusCode();
+            }
+            phone.Tap("[Status aktualisieren]");
+            while (phone.Page("Auf.Nr.: A107").Contains("[Abholung bestätigen]")) { }
             phone.Send("back");
             phone.Rows();
         }
@@ -147,6 +158,12 @@ namespace Tests
             phone.OpenJob("A102");
             phone.Tap("[Dokumentation]");
             phone.Expect("button [Senden] (inaktiv)");
+            phone.Type("editor", "Kratzer hinten");
+            phone.Expect("Kratzer hinten");
+            phone.Tap("[Zurück]");
+            phone.Page("Auf.Nr.: A102");
+            phone.Tap("[Dokumentation]");
+            Assert.Contains("editor Nachricht: \n", phone.Expect("button [Senden] (inaktiv)"));
             phone.Tap("[Foto]");
             phone.Expect("image: 1234 Bytes");
             phone.Type("editor", "Kratzer vorne links");

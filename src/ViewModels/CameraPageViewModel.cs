@@ -150,7 +150,7 @@ namespace IXVANIA.ViewModels
                 Images = new ObservableCollection<ReklamationMedia>();
                 _navigationService.GoBackAsync();
             }
-            else
+            else if (errors == 0)
             {
                 await _dialogService.DisplayAlertAsync("Fehler", "Beim Versand ist ein Fehler aufgetreten. Bitte überprüfen Sie Ihre Internetverbindung", "OK");
             }
@@ -308,11 +308,12 @@ namespace IXVANIA.ViewModels
 
         /// <summary>
         /// Copies the whole stream into a byte array in 16 KB chunks; an empty stream yields an
-        /// empty array. The input stream is not disposed here.
+        /// empty array. The input stream is disposed once read.
         /// </summary>
         public byte[] ReadFully(Stream input)
         {
             byte[] buffer = new byte[16 * 1024];
+            using (input)
             using (MemoryStream ms = new MemoryStream())
             {
                 int read;
@@ -330,7 +331,7 @@ namespace IXVANIA.ViewModels
         /// </summary>
         private async void syncServerData()
         {
-            GlobalVariables.Reklamation.Message = "";
+            Message = "";
             GlobalVariables.Reklamation.ReklamationMedia = new ObservableCollection<ReklamationMedia>();
             UploadData[] uploadData = await _reklamationService.GetReklamationData();
             foreach (UploadData ud in uploadData)
@@ -341,11 +342,12 @@ namespace IXVANIA.ViewModels
                 {
                     try
                     {
-                        // Server items get no Type, so they never count as photos or videos in the
-                        // checks above.
+                        // Server items keep their Type, so a server video counts in the one-video
+                        // rule; OnServer keeps them out of the photo checks above.
                         var a = new ReklamationMedia
                         {
                             OnServer = true,
+                            Type = ud.Type,
                             Source = ImageSource.FromStream(() => { return new MemoryStream(ud.Data); }),
                         };
                         // Images reads the collection assigned just above, so additions land in

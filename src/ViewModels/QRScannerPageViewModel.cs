@@ -148,7 +148,9 @@ namespace IXVANIA.ViewModels
                 catch(Exception x)
                 {
                     // Every failure, including a missing vehicle or bad key, closes the loading
-                    // dialog and returns without a message.
+                    // dialog, drops the QR login and returns without a message.
+                    GlobalVariables.LoggedInUser = null;
+                    GlobalVariables.QRCodeLogin = false;
                     _dialogs.HideLoading();
                     _navigationService.GoBackAsync();
                 }

@@ -325,7 +325,7 @@ namespace IXVANIA.ViewModels
             // Notifications are raised by name so bindings re-read values that are not backed by a
             // SetProperty call here.
             RaisePropertyChanged("Reklamation");
-            RaisePropertyChanged("SelectedVehicle.IsAbholungVisible");
+            RaisePropertyChanged(nameof(SelectedVehicle));
         }
 
         private void startNavigation()
@@ -362,8 +362,9 @@ namespace IXVANIA.ViewModels
             if (GlobalVariables.SelectedVehicle == null)
             {
                 _navigationService.NavigateAsync("VehicleOverviewPage");
+                return;
             }
-            // Runs even when the vehicle is null and a redirect was just started; both
+            // Skipped when the vehicle is null and a redirect was just started; both
             // OnNavigatingTo and OnNavigatedTo trigger a refresh on each arrival.
             refreshReklamation();
         }
@@ -373,6 +374,7 @@ namespace IXVANIA.ViewModels
             if (GlobalVariables.SelectedVehicle == null)
             {
                 _navigationService.NavigateAsync("VehicleOverviewPage");
+                return;
             }
             refreshReklamation();
         }
