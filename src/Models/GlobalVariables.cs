@@ -117,12 +117,12 @@ namespace IXVANIA.Models
                 try
                 {
                     // Basic credentials are Username:Password:ID, UTF-8 encoded, then Base64.
-                    var name = Convert.ToBase64String(Encoding.UTF8.GetBytes(LoggedInUser.Username + ":" + LoggedInUser.Password + ":" + LoggedInUser.ID));
+                    var credentials = Convert.ToBase64String(Encoding.UTF8.GetBytes(LoggedInUser.Username + ":" + LoggedInUser.Password + ":" + LoggedInUser.ID));
 
                     // Clearing also removes the gzip Accept-Encoding, so it is added again right
                     // after.
                     httpClient.DefaultRequestHeaders.Clear();
-                    httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", name);
+                    httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", credentials);
                     httpClient.DefaultRequestHeaders.AcceptEncoding.Add(new StringWithQualityHeaderValue("gzip"));
                 }
                 catch (Exception)

@@ -34,7 +34,7 @@ namespace IXVANIA.Services
 
             string jObjString = JsonConvert.SerializeObject(loginRequest);
 
-            Login user = null;
+            Login login = null;
             // Two attempts in total: the first try and one retry.
             int TryCount = 2;
             while (TryCount > 0)
@@ -46,10 +46,10 @@ namespace IXVANIA.Services
                     using (var textReader = new StreamReader(ResponseStream))
                     using (var reader = new JsonTextReader(textReader))
                     {
-                        user = _serializer.Deserialize<Login>(reader);
+                        login = _serializer.Deserialize<Login>(reader);
                     }
                     Timer.Stop();
-                    return user;
+                    return login;
                 }
                 catch (Exception X)
                 {
@@ -61,7 +61,7 @@ namespace IXVANIA.Services
             }
 
             // Reached only when both attempts failed, so the result is null.
-            return user;
+            return login;
         }
 
         /// <summary>
@@ -76,7 +76,7 @@ namespace IXVANIA.Services
 
             string jObjString = JsonConvert.SerializeObject(loginRequest);
 
-            Login user = null;
+            Login login = null;
             try
             {
                 // The HTTP status is not checked; whatever body comes back is read as a Login.
@@ -85,7 +85,7 @@ namespace IXVANIA.Services
                 using (var textReader = new StreamReader(ResponseStream))
                 using (var reader = new JsonTextReader(textReader))
                 {
-                    user = _serializer.Deserialize<Login>(reader);
+                    login = _serializer.Deserialize<Login>(reader);
                 }
             }
             catch (Exception X)
@@ -93,7 +93,7 @@ namespace IXVANIA.Services
 
             }
 
-            return user;
+            return login;
         }
     }
 }

@@ -82,27 +82,27 @@ namespace IXVANIA.Services
                             continue;
                         }
 
-                        var positionDevice = new Position();
+                        var positionVehicle = new Position();
                         bool located = false;
 
                         try
                         {
-                            string data = vehicle.City + " " + vehicle.Postalcode + " " + vehicle.Street + " " + vehicle.Country;
+                            string address = vehicle.City + " " + vehicle.Postalcode + " " + vehicle.Street + " " + vehicle.Country;
                             // ß and umlauts are replaced by two-letter spellings before the
                             // address goes to the geocoder.
-                            var positions = await geoCoder.GetPositionsForAddressAsync(data.Replace("ß", "ss").Replace("ä", "ae").Replace("ö", "oe").Replace("ü", "ue"));
+                            var positions = await geoCoder.GetPositionsForAddressAsync(address.Replace("ß", "ss").Replace("ä", "ae").Replace("ö", "oe").Replace("ü", "ue"));
                             // Only the first result is used. With no result, the job keeps its
                             // coordinates and counts as not located.
                             foreach(var position in positions)
                             {
-                                positionDevice = position;
+                                positionVehicle = position;
                                 located = true;
                                 break;
                             }
                             if (located)
                             {
-                                vehicle.Longitude = positionDevice.Longitude;
-                                vehicle.Latitude = positionDevice.Latitude;
+                                vehicle.Longitude = positionVehicle.Longitude;
+                                vehicle.Latitude = positionVehicle.Latitude;
                             }
                         }
                         catch(Exception ex)
@@ -119,7 +119,7 @@ namespace IXVANIA.Services
                         else
                         {
                             //Distance between vehicle address and current Location
-                            var ziel = positionDevice;
+                            var ziel = positionVehicle;
                             var start = new Position(currentLocation.Latitude, currentLocation.Longitude);
                             // The distance is truncated to int, then 30 is added per full 100. For
                             // example, 250 becomes 250 + 2*30 = 310.
@@ -156,7 +156,7 @@ namespace IXVANIA.Services
         /// </summary>
         public async Task<Vehicle> GetVehicle(string idvehicleextern, decimal idvehicle, decimal idaddress)
         {
-            Vehicle vehicles = null;
+            Vehicle vehicle = null;
             string url = Uri.EscapeUriString("Vehicle/" + idvehicleextern + "/" + idvehicle + "/" + idaddress);
 
             int countTry = 0;
@@ -177,9 +177,9 @@ namespace IXVANIA.Services
             if (httpResponse != null && httpResponse.IsSuccessStatusCode)
             {
                 string returnString = await httpResponse.Content.ReadAsStringAsync();
-                vehicles = JsonConvert.DeserializeObject<Vehicle>(returnString);
+                vehicle = JsonConvert.DeserializeObject<Vehicle>(returnString);
             }
-            return vehicles;
+            return vehicle;
         }
 
         /// <summary>
@@ -187,7 +187,7 @@ namespace IXVANIA.Services
         /// </summary>
         public async Task<Vehicle> GetVehicle(string idvehicleextern)
         {
-            Vehicle vehicles = null;
+            Vehicle vehicle = null;
             string url = Uri.EscapeUriString("Vehicle/" + idvehicleextern);
                
             int countTry = 0;
@@ -208,9 +208,9 @@ namespace IXVANIA.Services
             if (httpResponse != null && httpResponse.IsSuccessStatusCode)
             {
                 string returnString = await httpResponse.Content.ReadAsStringAsync();
-                vehicles = JsonConvert.DeserializeObject<Vehicle>(returnString);
+                vehicle = JsonConvert.DeserializeObject<Vehicle>(returnString);
             }
-            return vehicles;
+            return vehicle;
         }
     }
 }

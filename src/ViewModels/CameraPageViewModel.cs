@@ -53,18 +53,18 @@ namespace IXVANIA.ViewModels
         {
             get
             {
-                var onServerCount = 0;
+                var unsentPhotos = 0;
                 foreach (var image in Images)
                 {
                     if (!image.OnServer)
                     {
                         if (image.Type == "image")
                         {
-                            onServerCount++;
+                            unsentPhotos++;
                         }
                     }
                 }
-                if (onServerCount > 0)
+                if (unsentPhotos > 0)
                 {
                     return false;
                 }

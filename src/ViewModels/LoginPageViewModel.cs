@@ -224,7 +224,7 @@ namespace IXVANIA.ViewModels
                     {
                         GlobalVariables.UseTestSystem();
                     }
-                    int LoggedIn = 0;
+                    int loginFailed = 0;
                     try
                     {
                         if (Username.Trim().Length == 0 || Password.Trim().Length == 0)
@@ -304,10 +304,10 @@ namespace IXVANIA.ViewModels
                     }
                     catch (Exception e)
                     {
-                        LoggedIn = 1;
+                        loginFailed = 1;
 
                     }
-                    if (LoggedIn == 1)
+                    if (loginFailed == 1)
                     {
                         IsBusy = false;
                         _dialogs.HideLoading();

@@ -84,13 +84,13 @@ namespace IXVANIA.ViewModels
                         return;
                     }
 
-                    string playerCode = splitQRCode[0];
+                    string orderNr = splitQRCode[0];
                     // Both keys must parse as decimals; a non-numeric field throws and ends in the
                     // catch below.
-                    decimal key1 = Convert.ToDecimal(splitQRCode[1]);
-                    decimal key2 = Convert.ToDecimal(splitQRCode[2]);
+                    decimal idVehicle = Convert.ToDecimal(splitQRCode[1]);
+                    decimal idAddress = Convert.ToDecimal(splitQRCode[2]);
 
-                    // The whole normalised code is sent for login, not just the player code.
+                    // The whole normalised code is sent for login, not just the order number.
                     var login = await _loginService.CheckLoginQR(codeResult);
 
                     // Empty title or message get defaults so the alerts below never show blank
@@ -129,7 +129,7 @@ namespace IXVANIA.ViewModels
                     Application.Current.Properties["tutorialSkip"] = "YES";
                     await Application.Current.SavePropertiesAsync();
 
-                    var vehicle = await _vehicleService.GetVehicle(playerCode, key1, key2);
+                    var vehicle = await _vehicleService.GetVehicle(orderNr, idVehicle, idAddress);
 
 
                     if (vehicle != null)

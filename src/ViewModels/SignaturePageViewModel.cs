@@ -73,18 +73,18 @@ namespace IXVANIA.ViewModels
 
 			if (Signature != null)
 			{
-				var dialog = await _dialogservice.DisplayAlertAsync("Achtung", "Die Unterschrift wird an Taldafen übermittelt und der Auftrag als abgeschlossen markiert", "Fortsetzen", "Abbrechen");
-				if (dialog)
+				var confirmed = await _dialogservice.DisplayAlertAsync("Achtung", "Die Unterschrift wird an Taldafen übermittelt und der Auftrag als abgeschlossen markiert", "Fortsetzen", "Abbrechen");
+				if (confirmed)
 				{
-					var sending = false;
+					var sent = false;
 					// Disposing the loading dialog hides it before any result alert is shown.
 					using (var d = _dialogs.Loading("Sende Daten", show: true))
 					{
-						sending = await _signatureService.SendSignature(Signature);
+						sent = await _signatureService.SendSignature(Signature);
 					}
 
 
-					if (sending)
+					if (sent)
 					{
 						await _dialogservice.DisplayAlertAsync("Bestätigt", "Die Abholung wurde erfolgreich bestätigt", "OK");
 						// A QR-code login keeps the vehicle and marks its protocol confirmed so

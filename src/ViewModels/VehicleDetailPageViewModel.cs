@@ -189,7 +189,7 @@ namespace IXVANIA.ViewModels
             int reklamationStatus = await _reklamationService.GetReklamationStatus();
             _dialogs.HideLoading();
 
-            bool cancel = false;
+            bool call = false;
 
             string title = "";
             string body = "";
@@ -209,9 +209,9 @@ namespace IXVANIA.ViewModels
 
             // True when the driver picks "Anrufen"; the call proceeds only after the server has
             // recorded the complaint.
-            cancel = await _dialogService.DisplayAlertAsync(title, body, "Anrufen", "Abbrechen");
+            call = await _dialogService.DisplayAlertAsync(title, body, "Anrufen", "Abbrechen");
 
-            if (cancel)
+            if (call)
             {
                 _dialogs.ShowLoading("Lade Reklamation");
                 // On false, no call is placed and the status is left unrefreshed.

@@ -34,7 +34,7 @@ namespace IXVANIA.Views
         {
             double dLongitude = 0;
             double dLatitude = 0;
-            string str = GlobalVariables.SelectedVehicle.City + " " + GlobalVariables.SelectedVehicle.Postalcode + " " + GlobalVariables.SelectedVehicle.Street + " " + GlobalVariables.SelectedVehicle.Country;
+            string address = GlobalVariables.SelectedVehicle.City + " " + GlobalVariables.SelectedVehicle.Postalcode + " " + GlobalVariables.SelectedVehicle.Street + " " + GlobalVariables.SelectedVehicle.Country;
             // Coordinates of exactly 0,0 count as "none stored", so the address is geocoded
             // instead.
             if (GlobalVariables.SelectedVehicle.Latitude == 0 && GlobalVariables.SelectedVehicle.Longitude == 0) {
@@ -42,7 +42,7 @@ namespace IXVANIA.Views
                 // used.
                 try
                 {
-                    foreach (var position in await geoCoder.GetPositionsForAddressAsync(str.Replace("ß", "ss").Replace("ä", "ae").Replace("ö", "oe").Replace("ü", "ue")))
+                    foreach (var position in await geoCoder.GetPositionsForAddressAsync(address.Replace("ß", "ss").Replace("ä", "ae").Replace("ö", "oe").Replace("ü", "ue")))
                     {
                         dLongitude = position.Longitude;
                         dLatitude = position.Latitude;
@@ -64,7 +64,7 @@ namespace IXVANIA.Views
                         Type = PinType.Place,
                         Label = GlobalVariables.SelectedVehicle.Make+" "+GlobalVariables.SelectedVehicle.Model,
                         Position = new Position(dLatitude, dLongitude),
-                        Address = str
+                        Address = address
                     }
                 );
 
