@@ -23,9 +23,6 @@ namespace IXVANIA.Services
 
         public async Task<Login> CheckLogin(string Username, string Password)
         {
-            System.Diagnostics.Stopwatch Timer = new System.Diagnostics.Stopwatch();
-            Timer.Start();
-
             var loginRequest = new LoginRequest();
             loginRequest.Username = Username;
             loginRequest.Password = Password;
@@ -48,7 +45,6 @@ namespace IXVANIA.Services
                     {
                         login = _serializer.Deserialize<Login>(reader);
                     }
-                    Timer.Stop();
                     return login;
                 }
                 catch (Exception X)

@@ -58,7 +58,6 @@ namespace IXVANIA.Services
                 using(StreamReader reader = new StreamReader(stream))
                 using(JsonTextReader jsonTextReader = new JsonTextReader(reader))
                     vehicles = _serializer.Deserialize<ObservableCollection<Vehicle>>(jsonTextReader);
-                ;
                 if(vehicles != null)
                 {
                     foreach(var vehicle in vehicles)
@@ -119,11 +118,10 @@ namespace IXVANIA.Services
                         else
                         {
                             //Distance between vehicle address and current Location
-                            var ziel = positionVehicle;
                             var start = new Position(currentLocation.Latitude, currentLocation.Longitude);
                             // The distance is truncated to int, then 30 is added per full 100. For
                             // example, 250 becomes 250 + 2*30 = 310.
-                            int distance = (int)GeoService.CalculateDistance(ziel, start);
+                            int distance = (int)GeoService.CalculateDistance(positionVehicle, start);
 
                             //Add 30 for every full 100
                             distance += (int)(distance / 100d) * 30;

@@ -343,16 +343,14 @@ namespace IXVANIA.ViewModels
                     try
                     {
                         // Server items keep their Type, so a server video counts in the one-video
-                        // rule; OnServer keeps them out of the photo checks above.
-                        var a = new ReklamationMedia
+                        // rule; OnServer keeps them out of the photo checks above. Images reads the
+                        // collection assigned just above, so additions land in the new global list.
+                        Images.Add(new ReklamationMedia
                         {
                             OnServer = true,
                             Type = ud.Type,
                             Source = ImageSource.FromStream(() => { return new MemoryStream(ud.Data); }),
-                        };
-                        // Images reads the collection assigned just above, so additions land in
-                        // the new global list.
-                        Images.Add(a);
+                        });
                     }
                     catch (Exception)
                     {

@@ -235,8 +235,7 @@ namespace IXVANIA.ViewModels
                         }
                         else
                         {
-                            var response = await _loginService.CheckLogin(Username, Password);
-                            Login login = response;
+                            Login login = await _loginService.CheckLogin(Username, Password);
                             IsBusy = false;
                             if (login == null)
                             {
@@ -298,7 +297,6 @@ namespace IXVANIA.ViewModels
                                     }
                                     
                                 }
-                                login = null;
                             }
                         }
                     }
@@ -412,28 +410,20 @@ namespace IXVANIA.ViewModels
                     GlobalVariables.LocationPermissionAsked = true;
                     
 
-                    var results = await CrossPermissions.Current.RequestPermissionsAsync(new[] { Permission.Location });
-                    if (results.ContainsKey(Permission.Location))
-                    {
-                        var statusLoc = results[Permission.Location];
-                    }
+                    await CrossPermissions.Current.RequestPermissionsAsync(new[] { Permission.Location });
                 }
             }
 
-            var CameraStatusA = await CrossPermissions.Current.CheckPermissionStatusAsync(Permission.Camera);
-
-            var CameraStatus = CameraStatusA;
-            if (CameraStatusA != PermissionStatus.Granted)
+            var CameraStatus = await CrossPermissions.Current.CheckPermissionStatusAsync(Permission.Camera);
+            if (CameraStatus != PermissionStatus.Granted)
             {
                 var results = await CrossPermissions.Current.RequestPermissionsAsync(new[] { Permission.Camera });
                 if (results.ContainsKey(Permission.Camera))
                     CameraStatus = results[Permission.Camera];
             }
 
-            var StorageStatusA = await CrossPermissions.Current.CheckPermissionStatusAsync(Permission.Storage);
-
-            var StorageStatus = StorageStatusA;
-            if (StorageStatusA != PermissionStatus.Granted)
+            var StorageStatus = await CrossPermissions.Current.CheckPermissionStatusAsync(Permission.Storage);
+            if (StorageStatus != PermissionStatus.Granted)
             {
                 var results = await CrossPermissions.Current.RequestPermissionsAsync(new[] { Permission.Storage });
                 if (results.ContainsKey(Permission.Storage))

@@ -180,7 +180,7 @@ namespace IXVANIA.ViewModels
             if (!await _navigationService.GoBackAsync())
             {
                 await _navigationService.GoBackAsync();
-            };
+            }
         }
 
         private async void query()

@@ -86,8 +86,7 @@ namespace IXVANIA.ViewModels
             {
                 using (var progress = _dialogs.Loading("Daten abrufen"))
                 {
-                    var tmpVehicle = await _vehicleService.GetVehicle(vehicle.OrderNr);
-                    GlobalVariables.SelectedVehicle = tmpVehicle;
+                    GlobalVariables.SelectedVehicle = await _vehicleService.GetVehicle(vehicle.OrderNr);
 
                     // Navigation happens only when the server returned a vehicle; a null result
                     // leaves the user on this page.
