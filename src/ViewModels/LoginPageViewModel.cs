@@ -457,31 +457,6 @@ namespace IXVANIA.ViewModels
 
         }
 
-        public static Task RunOnMainThreadAsync(Action action)
-        {
-
-            var tcs = new TaskCompletionSource<object>();
-            Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
-            {
-
-                try
-                {
-                    action.Invoke();
-                    tcs.SetResult(null);
-
-                }
-                catch (Exception ex)
-                {
-
-                    tcs.SetException(ex);
-
-                }
-
-            });
-            return tcs.Task;
-
-        }
-
         private async Task showTestVersionNotice()
         {
             if (GlobalVariables.TESTVERSION)

@@ -1,5 +1,4 @@
 using System;
-using System.Net;
 using IXVANIA.Models;
 using IXVANIA.ViewModels;
 using Xamarin.Forms;
